@@ -16,10 +16,12 @@ namespace Autodesk.AutoCADM.Tests
 {
     /// <summary>
     /// Runs the commands as the host does, on a fresh drawing, with the user's answers on
-    /// standard input. Selecting the Doors entity keeps Doors and its group's Windows.
+    /// standard input, and no stored setting before or after. Selecting the Doors entity keeps
+    /// Doors and its group's Windows.
     /// </summary>
-    public class IsolationTests
+    public class IsolationTests : IDisposable
     {
+        private const string SettingKey = @"Software\AMLayergroupTools";
         private static readonly string[] Kept = { "Doors", "Windows" };
         private static readonly string[] Others = { "0", "Walls", "Dims" };
 
@@ -29,7 +31,7 @@ namespace Autodesk.AutoCADM.Tests
 
         public IsolationTests()
         {
-            Registry.CurrentUser.DeleteSubKeyTree(@"Software\AMLayergroupTools", false);
+            Dispose();
             foreach (string layer in new[] { "Walls", "Doors", "Windows", "Dims" })
             {
                 m_db.AddLayer(layer);
@@ -135,6 +137,11 @@ namespace Autodesk.AutoCADM.Tests
 
             Assert.False(m_db.LayerStateManager.HasLayerState(IsoVpiOffFrz.ISOLayerStateName));
             Assert.All(m_layers.Values, ltr => Assert.False(ltr.IsOff || ltr.IsLocked));
+        }
+
+        public void Dispose()
+        {
+            Registry.CurrentUser.DeleteSubKeyTree(SettingKey, false);
         }
 
         private Viewport IsolateInViewport(out string output)
