@@ -57,7 +57,8 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         /// </summary>
         public static DocumentCollection DocumentManager { get; } = new DocumentCollection();
 
-        private static Database ActiveDatabase
+        // The drawing of the active document, for the stand-in's own classes
+        internal static Database ActiveDatabase
         {
             get { return DocumentManager.MdiActiveDocument.Database; }
         }

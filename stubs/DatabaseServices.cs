@@ -378,21 +378,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// </summary>
         public static LayoutManager Current { get; } = new LayoutManager();
 
-        private static Database ActiveDatabase
-        {
-            get { return Application.DocumentManager.MdiActiveDocument.Database; }
-        }
-
         /// <summary>
         /// The current layout's name; setting it switches layout: paper space (CVPORT 1) on a
         /// paper layout, CVPORT 2 on Model.
         /// </summary>
         public string CurrentLayout
         {
-            get { return ActiveDatabase.m_currentLayout.LayoutName; }
+            get { return Application.ActiveDatabase.m_currentLayout.LayoutName; }
             set
             {
-                Database db = ActiveDatabase;
+                Database db = Application.ActiveDatabase;
                 Layout layout = (Layout)GetLayoutId(value).m_object;
                 if (layout != db.m_currentLayout)
                 {
@@ -407,7 +402,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// </summary>
         public ObjectId GetLayoutId(string name)
         {
-            return ActiveDatabase.m_layouts.First(layout => string.Equals(layout.LayoutName, name, StringComparison.OrdinalIgnoreCase)).ObjectId;
+            return Application.ActiveDatabase.m_layouts.First(layout => string.Equals(layout.LayoutName, name, StringComparison.OrdinalIgnoreCase)).ObjectId;
         }
     }
 

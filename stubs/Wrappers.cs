@@ -48,7 +48,7 @@ namespace Autodesk.AutoCADM.Interop.ManagedWrapper
     {
         private static Dictionary<string, string[]> Groups
         {
-            get { return Application.DocumentManager.MdiActiveDocument.Database.m_layerGroups; }
+            get { return Application.ActiveDatabase.m_layerGroups; }
         }
 
         /// <summary>
