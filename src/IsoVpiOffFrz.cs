@@ -120,10 +120,9 @@ namespace Autodesk.AutoCADM.MgdCommands
             {
                 // user cancelled the command or some other explicit condition. Clear the variables.
                 m_ed.WriteMessage("\n" + LocalResources.GetString("IDS_LAYERTOOLS_NOTHING_SELECTED"));
+                return false;
             }
 
-            // If GetSelection throws, pSelRes is still null and dereferencing it here throws in
-            // turn.
             if (pSelRes.Status == PromptStatus.OK)
             {
                 m_sset = pSelRes.Value;
@@ -289,7 +288,7 @@ namespace Autodesk.AutoCADM.MgdCommands
                 // Store the handle of layout block table record, and the handle of the current viewport in the XData
                 LayerDict.XData = new ResultBuffer(
                     new TypedValue(1001, RegAppName),
-                    new TypedValue((int)DxfCode.ExtendedDataAsciiString, layoutBTR.Handle),
+                    new TypedValue((int)DxfCode.ExtendedDataAsciiString, layoutBTR.Handle.ToString()),
                     new TypedValue((int)DxfCode.ExtendedDataAsciiString, vportHandleString));
 
                 myT.Commit();

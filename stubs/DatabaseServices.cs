@@ -176,8 +176,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         /// <summary>
-        /// Sets the XData of the application named by the first (1001) value; a 1000 value is
-        /// kept as its text, and the name alone clears that application's values.
+        /// Sets the XData of the application named by the first (1001) value; the name alone
+        /// clears that application's values.
         /// </summary>
         public ResultBuffer XData
         {
@@ -189,7 +189,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 xdata.Remove(appName);
                 if (values.Length > 1)
                 {
-                    xdata[appName] = values.Select(tv => tv.TypeCode == (int)DxfCode.ExtendedDataAsciiString ? new TypedValue(tv.TypeCode, tv.Value.ToString()) : tv).ToArray();
+                    xdata[appName] = values;
                 }
                 m_xdata = xdata;
             }
