@@ -28,7 +28,7 @@ namespace Autodesk.AutoCADM.MgdCommands
             // The command code is also passed to the helper utilities, and it decides which
             // branches of the layer list and prompts run.
             IsoVpiOffFrz isoCommand = new IsoVpiOffFrz(LayerGroupCommand.AMLGISO);
-            bool result = isoCommand.ISOSelecEntity();
+            bool result = isoCommand.ISOSelectEntity();
             if (result)
             {
                 // The state must be saved before any layer changes so that it records the
@@ -85,7 +85,7 @@ namespace Autodesk.AutoCADM.MgdCommands
                         LayerDict.XData = new ResultBuffer(
                             new TypedValue(1001, "AMLayergroupTools"));
 
-                        Layout layoutBTR = myT.GetObject(layoutId, OpenMode.ForRead) as Layout;
+                        Layout layout = myT.GetObject(layoutId, OpenMode.ForRead) as Layout;
 
                         short bMode = (short)Autodesk.AutoCAD.ApplicationServices.Core.Application.GetSystemVariable("BLOCKEDITOR");
 
@@ -94,14 +94,14 @@ namespace Autodesk.AutoCADM.MgdCommands
                         // empty catch.
                         if (bMode != 0)
                         {
-                            if (LayoutManager.Current.CurrentLayout != layoutBTR.LayoutName)
+                            if (LayoutManager.Current.CurrentLayout != layout.LayoutName)
                             {
                                 throw new Exception("Unable to switch layout");
                             }
                         }
                         else
                         {
-                            LayoutManager.Current.CurrentLayout = layoutBTR.LayoutName;
+                            LayoutManager.Current.CurrentLayout = layout.LayoutName;
                         }
 
                         LayerTable lt = (LayerTable)myT.GetObject(acCurDb.LayerTableId, OpenMode.ForRead, false);

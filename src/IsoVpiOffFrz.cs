@@ -83,7 +83,7 @@ namespace Autodesk.AutoCADM.MgdCommands
         /// Selects entitites for ISO command.
         /// </summary>
         /// <returns></returns>
-        public bool ISOSelecEntity()
+        public bool ISOSelectEntity()
         {
             // Reading the saved settings first lets the summary line below describe the behaviour
             // that will actually be used.
@@ -270,7 +270,7 @@ namespace Autodesk.AutoCADM.MgdCommands
                 // The layout's handle is stored so that the restore can switch back to the layout
                 // where isolation happened.
                 ObjectId layoutid = LayoutManager.Current.GetLayoutId(LayoutManager.Current.CurrentLayout);
-                DBObject layoutBTR = myT.GetObject(layoutid, OpenMode.ForRead);
+                DBObject layout = myT.GetObject(layoutid, OpenMode.ForRead);
                 RegAppTable rat = myT.GetObject(acCurDb.RegAppTableId, OpenMode.ForWrite) as RegAppTable;
 
                 // Add the Regapp if it doesn't exist
@@ -285,10 +285,10 @@ namespace Autodesk.AutoCADM.MgdCommands
                 ObjectId laystDict = acCurDb.LayerStateManager.LayerStatesDictionaryId(false);
                 DBDictionary LayerDict = myT.GetObject(laystDict, OpenMode.ForWrite) as DBDictionary;
 
-                // Store the handle of layout block table record, and the handle of the current viewport in the XData
+                // Store the handle of the layout, and the handle of the current viewport in the XData
                 LayerDict.XData = new ResultBuffer(
                     new TypedValue(1001, RegAppName),
-                    new TypedValue((int)DxfCode.ExtendedDataAsciiString, layoutBTR.Handle.ToString()),
+                    new TypedValue((int)DxfCode.ExtendedDataAsciiString, layout.Handle.ToString()),
                     new TypedValue((int)DxfCode.ExtendedDataAsciiString, vportHandleString));
 
                 myT.Commit();
@@ -317,16 +317,16 @@ namespace Autodesk.AutoCADM.MgdCommands
                     // setting falls through to off.
                     if (!acCurDb.TileMode && nVportState != 1 && LayergroupToolsUtils.m_nISOVpState == 1)
                     {
-                        IsolateLayersByFre(myT);
+                        IsolateLayersByFreeze(myT);
 
                     }
                     else if (LayergroupToolsUtils.m_nISOVpState == 2)
                     {
-                        IsolateLayersByLck(myT);
+                        IsolateLayersByLock(myT);
                     }
                     else
                     {
-                        IsolateLayesByOff(myT);
+                        IsolateLayersByOff(myT);
                     }
 
                     myT.Commit();
@@ -353,14 +353,14 @@ namespace Autodesk.AutoCADM.MgdCommands
         /// layers off except those in the selectionset
         /// </summary>
         /// <param name="myT"></param>
-        private void IsolateLayesByOff(Transaction myT)
+        private void IsolateLayersByOff(Transaction myT)
         {
             // createLayerList also fills m_arrLayerOffList with every layer that is not kept. It
             // must run before that list is used.
             ArrayList categorizedSelLayers = createLayerList();
 
             // get the current database/modelspace and set current layer if -selected layer gets turned off
-            Database blkTbl = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Database;
+            Database acCurDb = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Database;
             string currLayer = Autodesk.AutoCAD.ApplicationServices.Core.Application.GetSystemVariable("CLAYER") as string;
 
             foreach (ObjectId layerId in m_arrLayerOffList)
@@ -369,16 +369,16 @@ namespace Autodesk.AutoCADM.MgdCommands
                 ltr.IsOff = true;
                 // A current layer that is turned off would hide new drawing, so the first kept
                 // layer is made current instead.
-                if (blkTbl.Clayer == layerId)
+                if (acCurDb.Clayer == layerId)
                 {
-                    LayerTable lt = (LayerTable)myT.GetObject(blkTbl.LayerTableId, OpenMode.ForRead, false);
+                    LayerTable lt = (LayerTable)myT.GetObject(acCurDb.LayerTableId, OpenMode.ForRead, false);
                     foreach (ObjectId layerId1 in lt)
                     {
                         LayerTableRecord ltr1 = myT.GetObject(layerId1, OpenMode.ForRead) as LayerTableRecord;
                         if ((string.Compare(ltr1.Name, categorizedSelLayers[0] as string, true)) == 0)
                         {
                             currLayer = ltr1.Name;
-                            blkTbl.Clayer = layerId1;
+                            acCurDb.Clayer = layerId1;
                             break;
                         }
                     }
@@ -404,12 +404,12 @@ namespace Autodesk.AutoCADM.MgdCommands
         /// Isolate layers by locking all layers except those in the selectionset
         /// </summary>
         /// <param name="myT"></param>
-        private void IsolateLayersByLck(Transaction myT)
+        private void IsolateLayersByLock(Transaction myT)
         {
             ArrayList categorizedSelLayers = createLayerList();
 
             // get the current database/modelspace and set current layer if -selected layer gets locked
-            Database blkTbl = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Database;
+            Database acCurDb = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Database;
             string currLayer = Autodesk.AutoCAD.ApplicationServices.Core.Application.GetSystemVariable("CLAYER") as string;
 
             foreach (ObjectId layerId in m_arrLayerOffList)
@@ -424,16 +424,16 @@ namespace Autodesk.AutoCADM.MgdCommands
                 // current layer. If so, then change the current layer setting
                 // to a layer that is not locked (which can only be
                 // categorizedSelLayers[0]
-                if (blkTbl.Clayer == layerId)
+                if (acCurDb.Clayer == layerId)
                 {
-                    LayerTable lt = (LayerTable)myT.GetObject(blkTbl.LayerTableId, OpenMode.ForRead, false);
+                    LayerTable lt = (LayerTable)myT.GetObject(acCurDb.LayerTableId, OpenMode.ForRead, false);
                     foreach (ObjectId layerId1 in lt)
                     {
                         LayerTableRecord ltr1 = myT.GetObject(layerId1, OpenMode.ForRead) as LayerTableRecord;
                         if ((string.Compare(ltr1.Name, categorizedSelLayers[0] as string, true)) == 0)
                         {
                             currLayer = ltr1.Name;
-                            blkTbl.Clayer = layerId1;
+                            acCurDb.Clayer = layerId1;
                             break;
                         }
                     }
@@ -463,7 +463,7 @@ namespace Autodesk.AutoCADM.MgdCommands
         /// Perform the Isolate using Vpfreeze in the current viewport
         /// </summary>
         /// <param name="myT"></param>
-        private void IsolateLayersByFre(Transaction myT)
+        private void IsolateLayersByFreeze(Transaction myT)
         {
             ArrayList categorizedSelLayers = createLayerList();
             // The current viewport is opened for write to freeze layers, so this mode depends on a
@@ -560,8 +560,8 @@ namespace Autodesk.AutoCADM.MgdCommands
         /// <returns></returns>
         private ArrayList createLayerList()
         {
-            Database blkTbl = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Database;
-            TransactionManager tm = blkTbl.TransactionManager;
+            Database acCurDb = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Database;
+            TransactionManager tm = acCurDb.TransactionManager;
             ArrayList categorizedSelLayers = new ArrayList();
             using (Transaction myT = tm.StartTransaction())
             {
@@ -595,7 +595,7 @@ namespace Autodesk.AutoCADM.MgdCommands
                         }
                     }
 
-                    LayerTable lt = (LayerTable)myT.GetObject(blkTbl.LayerTableId, OpenMode.ForRead, false);
+                    LayerTable lt = (LayerTable)myT.GetObject(acCurDb.LayerTableId, OpenMode.ForRead, false);
                     foreach (ObjectId layerId in lt)
                     {
                         if (m_command == LayerGroupCommand.AMLGISO)
