@@ -42,7 +42,7 @@ namespace Autodesk.AutoCADM.MgdCommands
         /// <summary>
         // Restores the layer states according to the state saved by the last ISO
         /// </summary>
-        [global::Autodesk.AutoCAD.Runtime.CommandMethod("LayerGroupToolsCommands", "AMLGUNISO", "AMLGUNISO", global::Autodesk.AutoCAD.Runtime.CommandFlags.Modal, "AMLGUNISO")]
+        [CommandMethod("LayerGroupToolsCommands", "AMLGUNISO", "AMLGUNISO", CommandFlags.Modal, "AMLGUNISO")]
         public static void AMLGUNISO()
         {
             bool success = false;
@@ -66,7 +66,7 @@ namespace Autodesk.AutoCADM.MgdCommands
                         // The XData written by SaveLayerState is expected as [0] the regapp name,
                         // [1] the layout handle in hex and [2] the viewport handle in hex, or "0"
                         // when there was no viewport.
-                        TypedValue[] typedValues = LayerDict.GetXDataForApplication("AMLayergroupTools").AsArray();
+                        TypedValue[] typedValues = LayerDict.GetXDataForApplication(IsoVpiOffFrz.RegAppName).AsArray();
 
                         // Since the handles are stored in hex format, it is appropriate to use Int64
                         Handle handle = new Handle(long.Parse((string)typedValues[1].Value, NumberStyles.HexNumber));
@@ -83,7 +83,7 @@ namespace Autodesk.AutoCADM.MgdCommands
                         // Only the regapp marker is kept, so the stored handles cannot be reused
                         // by a later restore.
                         LayerDict.XData = new ResultBuffer(
-                            new TypedValue(1001, "AMLayergroupTools"));
+                            new TypedValue(1001, IsoVpiOffFrz.RegAppName));
 
                         Layout layout = myT.GetObject(layoutId, OpenMode.ForRead) as Layout;
 

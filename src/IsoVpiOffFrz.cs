@@ -262,8 +262,7 @@ namespace Autodesk.AutoCADM.MgdCommands
 
                 if (ed.CurrentViewportObjectId != ObjectId.Null)
                 {
-                    DBObject vport;
-                    vport = myT.GetObject(ed.CurrentViewportObjectId, OpenMode.ForRead);
+                    DBObject vport = myT.GetObject(ed.CurrentViewportObjectId, OpenMode.ForRead);
                     vportHandleString = vport.Handle.ToString();
                 }
 
@@ -581,10 +580,9 @@ namespace Autodesk.AutoCADM.MgdCommands
                             {
                                 categorizedSelLayers.Add(entity.Layer);
                                 // Do "Where Used" function for selected layer
-                                List<string> usedLayers = new List<string>();
                                 // These are the layers grouped with the selected layer. They are
                                 // kept visible alongside it.
-                                usedLayers = LayerGroupUtil.GetLayersInLayerGroupOfSelectedLayer(entity.Layer);
+                                List<string> usedLayers = LayerGroupUtil.GetLayersInLayerGroupOfSelectedLayer(entity.Layer);
                                 foreach (string layName in usedLayers)
                                 {
                                     if (!categorizedSelLayers.Contains(layName))
